@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace Obsidian
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,18 @@
+/*
+ * Immutable state for one account filter button.
+ */
+using System.Collections.Concurrent;
+using Microsoft.Win32.SafeHandles;
+
+namespace Obsidian.Windows;
+
+internal sealed record AccountFilterButton(
+    string Value,
+    int Count,
+    bool IsSelected)
+{
+    /// <summary>
+    /// Recomputed on each read, so value "Admin" with count 3 gives "Admin (3)".
+    /// </summary>
+    public string Label => $"{Value} ({Count})";
+}
