@@ -2,7 +2,8 @@
  * Checks the command-line arguments before any window opens. The update-worker and capture-helper
  * modes run to completion and end the process with their result as the exit code. The other
  * recognised flags only set updater state before the normal single-instance startup shows the main
- * window.
+ * window. A launch that confirms an update writes its readiness first, and once the window shows,
+ * the automatic update check runs when the autoUpdateLauncher setting is on.
  */
 using System.Windows;
 
@@ -10,7 +11,7 @@ namespace Obsidian
 {
     public partial class App : Application
     {
-        protected override void OnStartup(StartupEventArgs e)
+        protected override async void OnStartup(StartupEventArgs e)
         {
             try
             {
@@ -47,9 +48,14 @@ namespace Obsidian
                     Shutdown(0);
                     return;
                 }
+                LauncherUpdater.ConfirmStartup();
                 base.OnStartup(e);
                 MainWindow = new MainWindow();
                 MainWindow.Show();
+                // The notes window has no status line, so the check's messages go nowhere; a true
+                // result means the update helper has taken over and this instance must end.
+                if (Obsidian.Properties.Settings.Default.autoUpdateLauncher && await LauncherUpdater.Check(status => { }))
+                    Shutdown();
             }
             catch (System.Exception ex)
             {

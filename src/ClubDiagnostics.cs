@@ -315,7 +315,7 @@ namespace Obsidian
             Directory.CreateDirectory(diagnostics);
             // Starts this same executable with the game pid and the quoted diagnostics folder,
             // matching the three-argument --capture-helper form that App checks at startup.
-            return LauncherUpdater.Child(Assembly.GetExecutingAssembly().Location,
+            return LauncherUpdater.Child(LauncherUpdater.Executable,
                 "--capture-helper " + gameProcessId + " " + LauncherUpdater.Quote(diagnostics));
         }
     }

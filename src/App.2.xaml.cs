@@ -1,8 +1,0 @@
-using System.Windows;
-
-namespace Obsidian
-{
-    public partial class App : Application
-    {
-    }
-}

@@ -1,0 +1,127 @@
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Obsidian;
+using Xunit;
+
+namespace Obsidian.Tests;
+
+/// <summary>The signed release manifest, the executable check and the bounded download.</summary>
+public sealed class UpdateSecurityTests
+{
+    private static byte[] Fixture(string name) => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Fixtures", name));
+
+    private static byte[] Flipped(byte[] bytes, int index)
+    {
+        var copy = (byte[])bytes.Clone();
+        copy[index] ^= 1;
+        return copy;
+    }
+
+    [Fact]
+    public void ASignedManifestAndItsPayloadPass()
+    {
+        var manifest = UpdateSecurity.VerifyManifest(Fixture("launcher.json"), Fixture("launcher.json.sig"));
+        Assert.Equal(new Version(1, 2, 0, 0), manifest.Version);
+        Assert.Equal(64, manifest.Size);
+        Assert.False(manifest.RequireAuthenticode);
+
+        UpdateSecurity.VerifyExecutable(Path.Combine(AppContext.BaseDirectory, "Fixtures", "payload.bin"), manifest);
+    }
+
+    [Fact]
+    public void AFlippedByteInManifestSignatureOrPayloadIsRefused()
+    {
+        var data = Fixture("launcher.json");
+        var signature = Fixture("launcher.json.sig");
+        Assert.Throws<InvalidDataException>(() => UpdateSecurity.VerifyManifest(Flipped(data, 20), signature));
+        Assert.Throws<InvalidDataException>(() => UpdateSecurity.VerifyManifest(data, Flipped(signature, 100)));
+        Assert.Throws<InvalidDataException>(() => UpdateSecurity.VerifyManifest(data, signature[..383]));
+
+        var manifest = UpdateSecurity.VerifyManifest(data, signature);
+        var payload = Path.Combine(Directory.CreateTempSubdirectory("obsidian-payload-").FullName, "Obsidian.exe");
+        File.WriteAllBytes(payload, Flipped(Fixture("payload.bin"), 10));
+        Assert.Throws<InvalidDataException>(() => UpdateSecurity.VerifyExecutable(payload, manifest));
+        File.WriteAllBytes(payload, Fixture("payload.bin")[..63]);
+        Assert.Throws<InvalidDataException>(() => UpdateSecurity.VerifyExecutable(payload, manifest));
+        File.Delete(payload);
+        Assert.Throws<FileNotFoundException>(() => UpdateSecurity.VerifyExecutable(payload, manifest));
+    }
+
+    [Theory]
+    [InlineData(null)]
+    [InlineData("1")]
+    [InlineData("1.2.3.4.5")]
+    [InlineData("1.x")]
+    [InlineData("1..2")]
+    [InlineData(" 1.2")]
+    [InlineData("1.2\n")]
+    [InlineData("1.\u0663")]
+    [InlineData("-1.2")]
+    public void ParseVersionRefusesAnythingButTwoToFourNumericParts(string? value)
+    {
+        Assert.Throws<InvalidDataException>(() => UpdateSecurity.ParseVersion(value));
+    }
+
+    [Fact]
+    public void ParseVersionFillsMissingPartsWithZero()
+    {
+        Assert.Equal(new Version(1, 2, 0, 0), UpdateSecurity.ParseVersion("1.2"));
+        Assert.Equal(new Version(1, 2, 3, 4), UpdateSecurity.ParseVersion("1.2.3.4"));
+    }
+
+    [Theory]
+    [InlineData(null)]
+    [InlineData("")]
+    [InlineData("[]")]
+    [InlineData("\"text\"")]
+    [InlineData("{\"a\":1,\"a\":2}")]
+    [InlineData("{\"a\":1} {}")]
+    [InlineData("{\"a\":1")]
+    public void JsonObjectRefusesAnythingButOneObject(string? text)
+    {
+        Assert.Throws<InvalidDataException>(() => UpdateSecurity.JsonObject(text));
+    }
+
+    [Fact]
+    public void JsonObjectKeepsDatesAsText()
+    {
+        Assert.Equal("2026-01-02T03:04:05Z", (string)UpdateSecurity.JsonObject("{\"at\":\"2026-01-02T03:04:05Z\"}")["at"]);
+    }
+
+    [Fact]
+    public async Task DownloadSmallReturnsTheBodySendsAuthorizationAndRefusesErrorsAndOversizedBodies()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var prefix = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        probe.Stop();
+        using var listener = new HttpListener();
+        listener.Prefixes.Add(prefix);
+        listener.Start();
+        string authorization = null;
+        var server = Task.Run(async () =>
+        {
+            for (var served = 0; served < 3; served++)
+            {
+                var context = await listener.GetContextAsync();
+                var body = Encoding.UTF8.GetBytes("{\"schema\":1}");
+                if (context.Request.Url.AbsolutePath == "/feed") authorization = context.Request.Headers["Authorization"];
+                else if (context.Request.Url.AbsolutePath == "/denied") { context.Response.StatusCode = 401; body = []; }
+                else { context.Response.SendChunked = true; body = new byte[1025]; }
+                await context.Response.OutputStream.WriteAsync(body);
+                context.Response.Close();
+            }
+        });
+
+        Assert.Equal("{\"schema\":1}", Encoding.UTF8.GetString(await UpdateSecurity.DownloadSmall(new Uri(prefix + "feed"), 1024, "Basic YWRtaW46cHc=")));
+        Assert.Equal("Basic YWRtaW46cHc=", authorization);
+
+        var denied = await Assert.ThrowsAsync<WebException>(() => UpdateSecurity.DownloadSmall(new Uri(prefix + "denied"), 1024));
+        Assert.Equal(HttpStatusCode.Unauthorized, (denied.Response as HttpWebResponse)?.StatusCode);
+
+        await Assert.ThrowsAsync<InvalidDataException>(() => UpdateSecurity.DownloadSmall(new Uri(prefix + "large"), 1024));
+        await server;
+    }
+}
