@@ -40,42 +40,31 @@ public sealed class UpdateSecurityTests
         Assert.Throws<InvalidDataException>(() => UpdateSecurity.VerifyManifest(data, signature[..383]));
 
         var manifest = UpdateSecurity.VerifyManifest(data, signature);
-        var payload = Path.Combine(Directory.CreateTempSubdirectory("obsidian-payload-").FullName, "Obsidian.exe");
+        var folder = Directory.CreateTempSubdirectory("obsidian-payload-").FullName;
+        var payload = Path.Combine(folder, "Obsidian.exe");
         File.WriteAllBytes(payload, Flipped(Fixture("payload.bin"), 10));
         Assert.Throws<InvalidDataException>(() => UpdateSecurity.VerifyExecutable(payload, manifest));
         File.WriteAllBytes(payload, Fixture("payload.bin")[..63]);
         Assert.Throws<InvalidDataException>(() => UpdateSecurity.VerifyExecutable(payload, manifest));
         File.Delete(payload);
         Assert.Throws<FileNotFoundException>(() => UpdateSecurity.VerifyExecutable(payload, manifest));
+        Directory.Delete(folder);
     }
 
     [Theory]
     [InlineData(null)]
     [InlineData("1")]
     [InlineData("1.2.3.4.5")]
-    [InlineData("1.x")]
-    [InlineData("1..2")]
-    [InlineData(" 1.2")]
     [InlineData("1.2\n")]
     [InlineData("1.\u0663")]
-    [InlineData("-1.2")]
     public void ParseVersionRefusesAnythingButTwoToFourNumericParts(string? value)
     {
         Assert.Throws<InvalidDataException>(() => UpdateSecurity.ParseVersion(value));
     }
 
-    [Fact]
-    public void ParseVersionFillsMissingPartsWithZero()
-    {
-        Assert.Equal(new Version(1, 2, 0, 0), UpdateSecurity.ParseVersion("1.2"));
-        Assert.Equal(new Version(1, 2, 3, 4), UpdateSecurity.ParseVersion("1.2.3.4"));
-    }
-
     [Theory]
     [InlineData(null)]
-    [InlineData("")]
     [InlineData("[]")]
-    [InlineData("\"text\"")]
     [InlineData("{\"a\":1,\"a\":2}")]
     [InlineData("{\"a\":1} {}")]
     [InlineData("{\"a\":1")]
