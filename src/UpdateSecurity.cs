@@ -181,14 +181,15 @@ namespace Obsidian
         }
 
         /// <summary>
-        /// Copies at most maxBytes; one byte more is refused whatever the server declared.
+        /// Copies at most maxBytes; one byte more is refused whatever the server declared. The
+        /// reads resume on the caller's context, where progress may update a window.
         /// </summary>
         private static async Task CopyBounded(Stream input, Stream output, long maxBytes, Action<long> progress)
         {
             var buffer = new byte[81920];
             long total = 0;
             int read;
-            while ((read = await input.ReadAsync(buffer, 0, buffer.Length).ConfigureAwait(false)) > 0)
+            while ((read = await input.ReadAsync(buffer, 0, buffer.Length)) > 0)
             {
                 total += read;
                 if (total > maxBytes) throw new InvalidDataException("Ответ сервера больше допустимого размера.");
