@@ -47,8 +47,10 @@ namespace Obsidian
         internal static string FileHash(string path)
         {
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
-                return Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
+                return StreamHash(stream);
         }
+
+        private static string StreamHash(Stream stream) => Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant();
 
         /// <summary>
         /// Walks from the path up to the root; any existing level that is a junction or a link
@@ -276,7 +278,7 @@ namespace Obsidian
             SafeFile(path);
             using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                if (stream.Length != manifest.Size || Convert.ToHexString(SHA256.HashData(stream)).ToLowerInvariant() != manifest.Sha256)
+                if (stream.Length != manifest.Size || StreamHash(stream) != manifest.Sha256)
                     throw new InvalidDataException("Файл Obsidian не совпадает с подписанным манифестом.");
                 stream.Position = 0;
                 if (manifest.RequireAuthenticode) VerifyPublisher(stream, manifest);

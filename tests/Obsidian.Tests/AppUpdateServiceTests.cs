@@ -31,7 +31,7 @@ public sealed class AppUpdateServiceTests
     [Fact]
     public async Task ANewerReleaseIsDownloadedAndVerified()
     {
-        var service = Service("99.1", Convert.ToHexString(SHA256.HashData(Installer)).ToLowerInvariant());
+        var service = Service("99.1", UpdateSecurity.Hash(Installer));
         var release = await service.CheckAsync(CancellationToken.None);
         Assert.Equal("99.1", release!.Version);
 
