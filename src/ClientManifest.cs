@@ -33,7 +33,7 @@ namespace Obsidian
         }
         internal static async Task<ClientManifest> Download()
         {
-            string manifestLink = "https://203.0.113.10/client/.security.json";
+            string manifestLink = Properties.Settings.Default.serverAddress + "client/.security.json";
             var data = UpdateSecurity.DownloadSmall(new Uri(manifestLink), 32 * 1024);
             var signature = UpdateSecurity.DownloadSmall(new Uri(manifestLink + ".sig"), 384);
             // Both requests start before either is awaited, so they run concurrently.
@@ -80,7 +80,7 @@ namespace Obsidian
                 throw new InvalidDataException("Недопустимый путь в манифесте клиента.");
             return string.Join("/", parts);
         }
-        internal static Uri DownloadUri(string path) => new Uri("https://203.0.113.10/client/" +
+        internal static Uri DownloadUri(string path) => new Uri(Properties.Settings.Default.serverAddress + "client/" +
             string.Join("/", RelativePath(path).Split('/').Select(Uri.EscapeDataString)));
         internal Task<string> DownloadFiles() => DownloadVerified(".hash", filesHash);
         internal Task<string> DownloadSyncOptions() => DownloadVerified(".syncOptions", syncHash);

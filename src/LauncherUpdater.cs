@@ -273,7 +273,7 @@ namespace Obsidian
             }
             catch (Exception ex) { status("Обновление Obsidian недоступно; текущая версия сохранена"); Log("check_failed", ex.GetType().Name + ": " + ex.Message); if (dir != null) DeleteStage(dir); return false; }
         }
-        internal static string BaseUrl(string file) => "https://203.0.113.10/updater/" + file;
+        internal static string BaseUrl(string file) => Properties.Settings.Default.serverAddress + "updater/" + file;
         /// <summary>
         /// Runs once in the newly installed launcher. The running file must be the plan's target
         /// and must match the staged signed manifest before the process id is written to "ready",

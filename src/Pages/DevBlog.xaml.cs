@@ -23,7 +23,7 @@ namespace Obsidian.Pages
 {
     public partial class DevBlog : Page
     {
-        private static readonly Uri FeedAddress = new Uri("https://203.0.113.10/updater/project-news.json");
+        private static Uri FeedAddress => new Uri(LauncherUpdater.BaseUrl("project-news.json"));
         private static readonly CultureInfo Russian = CultureInfo.GetCultureInfo("ru-RU");
         /// <summary>
         /// Maps a nickname to its stored password; a null or empty result means none is stored.

@@ -128,5 +128,17 @@ namespace Obsidian.Properties {
                 this["AutoLaunch"] = value;
                 }
             }
+        
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://203.0.113.10/")]
+        public string serverAddress {
+            get {
+                return ((string)(this["serverAddress"]));
+                }
+            set {
+                this["serverAddress"] = value;
+                }
+            }
     }
 }

@@ -4,6 +4,8 @@ using Xunit;
 
 namespace Obsidian.Tests;
 
+/// <summary>Shares a collection with the tests that read Settings.Default, since it moves XDG_DATA_HOME.</summary>
+[Collection("Settings")]
 public sealed class SettingsTests
 {
     [Fact]

@@ -3,11 +3,13 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Obsidian;
+using Obsidian.Properties;
 using Xunit;
 
 namespace Obsidian.Tests;
 
 /// <summary>The signed release manifest, the executable check and the bounded download.</summary>
+[Collection("Settings")]
 public sealed class UpdateSecurityTests
 {
     private static byte[] Fixture(string name) => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Fixtures", name));
@@ -79,16 +81,53 @@ public sealed class UpdateSecurityTests
         Assert.Equal("2026-01-02T03:04:05Z", (string)UpdateSecurity.JsonObject("{\"at\":\"2026-01-02T03:04:05Z\"}")["at"]);
     }
 
-    [Fact]
-    public async Task DownloadSmallReturnsTheBodySendsAuthorizationAndRefusesErrorsAndOversizedBodies()
+    /// <summary>An HttpListener on a free port of 127.0.0.1, and its address ending in '/'.</summary>
+    private static HttpListener Listen(out string prefix)
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
-        var prefix = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+        prefix = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
         probe.Stop();
-        using var listener = new HttpListener();
+        var listener = new HttpListener();
         listener.Prefixes.Add(prefix);
         listener.Start();
+        return listener;
+    }
+
+    [Fact]
+    public async Task ReleaseManifestIsReadFromTheConfiguredServerAndMustBeOfTheAskedVersion()
+    {
+        using var listener = Listen(out var prefix);
+        var server = Task.Run(async () =>
+        {
+            for (var served = 0; served < 4; served++)
+            {
+                var context = await listener.GetContextAsync();
+                var path = context.Request.Url.AbsolutePath;
+                var body = Fixture(path.EndsWith(".sig") ? "launcher.json.sig" : "launcher.json");
+                if (!path.StartsWith("/updater/releases/1.2.0.0/") && !path.StartsWith("/updater/releases/1.3.0.0/")) (context.Response.StatusCode, body) = (404, []);
+                await context.Response.OutputStream.WriteAsync(body);
+                context.Response.Close();
+            }
+        });
+        var saved = Settings.Default.serverAddress;
+        Settings.Default.serverAddress = prefix;
+        try
+        {
+            Assert.Equal(new Version(1, 2, 0, 0), (await UpdateSecurity.ReleaseManifest(new Version(1, 2, 0, 0))).Version);
+            await Assert.ThrowsAsync<InvalidDataException>(() => UpdateSecurity.ReleaseManifest(new Version(1, 3, 0, 0)));
+        }
+        finally
+        {
+            Settings.Default.serverAddress = saved;
+        }
+        await server;
+    }
+
+    [Fact]
+    public async Task DownloadSmallReturnsTheBodySendsAuthorizationAndRefusesErrorsAndOversizedBodies()
+    {
+        using var listener = Listen(out var prefix);
         string authorization = null;
         var server = Task.Run(async () =>
         {
