@@ -33,9 +33,8 @@ namespace Obsidian
         }
         internal static async Task<ClientManifest> Download()
         {
-            string manifestLink = Properties.Settings.Default.serverAddress + "client/.security.json";
-            var data = UpdateSecurity.DownloadSmall(new Uri(manifestLink), 32 * 1024);
-            var signature = UpdateSecurity.DownloadSmall(new Uri(manifestLink + ".sig"), 384);
+            var data = UpdateSecurity.DownloadSmall(DownloadUri(".security.json"), 32 * 1024);
+            var signature = UpdateSecurity.DownloadSmall(DownloadUri(".security.json.sig"), 384);
             // Both requests start before either is awaited, so they run concurrently.
             await Task.WhenAll(data, signature).ConfigureAwait(false);
             return Verify(data.Result, signature.Result);
