@@ -144,10 +144,11 @@ namespace Obsidian.Pages
                         Status.Text = "Лента сейчас недоступна. Попробуйте ещё раз.";
                 }
             }
-            catch (Exception ex) when (ex is IOException || ex is JsonException || ex is ArgumentException || ex is FormatException)
+            catch (Exception ex) when (ex is IOException || ex is InvalidDataException || ex is JsonException || ex is ArgumentException || ex is FormatException)
             {
                 // Invalid UTF-8 raises DecoderFallbackException, an ArgumentException, and a
                 // missing or malformed date raises ArgumentNullException or FormatException.
+                // Malformed JSON, a wrong schema and an oversized reply raise InvalidDataException.
                 if (request == requestId)
                     Status.Text = "Не удалось прочитать ленту. Попробуйте позже.";
             }
