@@ -215,10 +215,11 @@ internal sealed class WorkspaceModel : INotifyPropertyChanged
                 if (notice.Action == "check_proxy") proxyStatus = notice.Status;
                 else sessionStatus = notice.Status;
             }
-            else if (sessionOperation is { Action: "sign_in" } latest)
+            if ((notice.Action is null or "check_proxy") && sessionOperation is { Action: "sign_in" } latest)
             {
-                // Used only when no notice exists. A failed sign-in reads "cancelled" if that was
-                // the outcome and "error" otherwise; other states leave the status null.
+                // Used only when no notice covers the session side. A failed sign-in reads
+                // "cancelled" if that was the outcome and "error" otherwise; other states leave
+                // the status null.
                 sessionStatus = latest.State switch { "queued" => "queued", "running" => "signing-in", "signing-up" => "signing-up", "failed" when latest.Outcome == "cancelled" => "cancelled", "failed" => "error", _ => null };
             }
             // The with expression copies each item with the two derived statuses, leaving the
