@@ -13,11 +13,13 @@ namespace Obsidian
             try
             {
                 long totalMemory = 0;
-                System.Management.ManagementObjectSearcher Searcher = new System.Management.ManagementObjectSearcher("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem");
-
-                foreach (System.Management.ManagementObject Share in Searcher.Get())
+                using (System.Management.ManagementObjectSearcher Searcher = new System.Management.ManagementObjectSearcher("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem"))
+                using (System.Management.ManagementObjectCollection Shares = Searcher.Get())
                 {
-                    totalMemory = Convert.ToInt64(Share["TotalPhysicalMemory"]);
+                    foreach (System.Management.ManagementObject Share in Shares)
+                    {
+                        using (Share) totalMemory = Convert.ToInt64(Share["TotalPhysicalMemory"]);
+                    }
                 }
                 // Integer division by 1048576 (1024 × 1024) truncates, so 17179869184 bytes
                 // becomes 16384.
