@@ -700,6 +700,7 @@ namespace Obsidian
                         cat.Notes.Remove(note);
                         SaveData();
                         RefreshSidebar();
+                        ShowCategoryDetails(cat);
                     }
                 };
 
@@ -1120,6 +1121,7 @@ namespace Obsidian
                 Foreground = System.Windows.Media.Brushes.Gray
             });
             Grid.SetRow(versionPanel, 1);
+            mainGrid.Children.Add(versionPanel);
 
             ContentArea.Children.Add(mainGrid);
         }
@@ -1168,6 +1170,7 @@ namespace Obsidian
 
             // Add to the window
             panel.Children.Add(LogoImage);
+            panel.Children.Add(textBlock);
             grid.Children.Add(panel);
             ContentArea.Children.Add(grid);
         }
