@@ -67,7 +67,7 @@ public partial class UpdateRequiredWindow : Window
         }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
         catch (Exception error) when (
-            error is IOException or UnauthorizedAccessException or HttpRequestException or
+            error is IOException or InvalidDataException or UnauthorizedAccessException or HttpRequestException or
                 OperationCanceledException or JsonException or Win32Exception)
         {
             StatusText.Text = "The update could not be completed. Check your connection, allow the installer prompt, and retry.";
