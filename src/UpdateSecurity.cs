@@ -5,7 +5,7 @@
  * verified with the public half of the release key (RSA-3072, SHA-256, PKCS#1 v1.5) before it is
  * parsed, and an executable must match its manifest's size, SHA-256 and, when required, a trusted
  * Authenticode signature from one of the listed publishers. Refused input throws
- * InvalidDataException or another IOException.
+ * InvalidDataException, which is not an IOException; refused paths and folders throw IOException.
  */
 using System;
 using System.IO;
