@@ -11,8 +11,7 @@ using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Keys = System.Windows.Input.Key;
-using DiagnosticsSaveFileDialog = Microsoft.Win32.SaveFileDialog;
+using Microsoft.Win32;
 
 namespace Obsidian.Windows;
 
@@ -107,7 +106,7 @@ public partial class TaskLogWindow : Window
         Entries.ItemsSource = _entries; Copy.IsEnabled = Export.IsEnabled = false;
         Loaded += async (_, _) => await PollAsync();
         Closed += (_, _) => _lifetime.Cancel();
-        PreviewKeyDown += (_, e) => { if (e.Key is Keys.Escape) Close(); };
+        PreviewKeyDown += (_, e) => { if (e.Key is Key.Escape) Close(); };
     }
 
     private async Task PollAsync()
@@ -228,7 +227,7 @@ public partial class TaskLogWindow : Window
     }
     private async void ExportClicked(object sender, RoutedEventArgs e)
     {
-        var dialog = new DiagnosticsSaveFileDialog { Filter = "Text log (*.txt)|*.txt", FileName = "obsidian-task-log.txt" };
+        var dialog = new SaveFileDialog { Filter = "Text log (*.txt)|*.txt", FileName = "obsidian-task-log.txt" };
         if (dialog.ShowDialog(this) != true) return;
         try { if (await ExportTextAsync() is { } text) await File.WriteAllTextAsync(dialog.FileName, text, _lifetime.Token); }
         catch (OperationCanceledException) { return; }
