@@ -13,12 +13,12 @@ namespace Obsidian
             try
             {
                 long totalMemory = 0;
-                using (System.Management.ManagementObjectSearcher Searcher = new System.Management.ManagementObjectSearcher("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem"))
-                using (System.Management.ManagementObjectCollection Shares = Searcher.Get())
+                using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem"))
+                using (System.Management.ManagementObjectCollection computerSystems = searcher.Get())
                 {
-                    foreach (System.Management.ManagementObject Share in Shares)
+                    foreach (System.Management.ManagementObject computerSystem in computerSystems)
                     {
-                        using (Share) totalMemory = Convert.ToInt64(Share["TotalPhysicalMemory"]);
+                        using (computerSystem) totalMemory = Convert.ToInt64(computerSystem["TotalPhysicalMemory"]);
                     }
                 }
                 // Integer division by 1048576 (1024 × 1024) truncates, so 17179869184 bytes

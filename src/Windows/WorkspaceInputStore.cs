@@ -144,15 +144,15 @@ internal sealed class WorkspaceInputStore
         {
             // Lines are kept as written, surrounding whitespace included. Only the comment test
             // trims, so "  # note" is still skipped.
-            var trimmed = lines[index];
-            if (string.IsNullOrWhiteSpace(trimmed) || trimmed.TrimStart().StartsWith('#')) continue;
+            var line = lines[index];
+            if (string.IsNullOrWhiteSpace(line) || line.TrimStart().StartsWith('#')) continue;
             var valid = true;
             if (kind == WorkspaceInputKind.Accounts)
             {
-                var usesTab = trimmed.Contains('\t');
+                var usesTab = line.Contains('\t');
                 if (tabFormat is null) tabFormat = usesTab;
                 else if (tabFormat != usesTab) throw new LauncherException($"Line {index + 1}: use one account format throughout the list.");
-                var parts = usesTab ? trimmed.Split('\t') : trimmed.Split(':', 2);
+                var parts = usesTab ? line.Split('\t') : line.Split(':', 2);
                 string email = "", secret = "", label = "";
                 // Tab form is label, email, secret, plus an optional fourth field that must be
                 // exactly "-".
@@ -164,9 +164,9 @@ internal sealed class WorkspaceInputStore
                 // otherwise valid.
                 if (valid && (!emails.Add(email) || !labels.Add(label))) throw new LauncherException($"Line {index + 1}: this account is already in the list.");
             }
-            else valid = ValidProxy(trimmed);
+            else valid = ValidProxy(line);
             if (!valid) throw new LauncherException(kind == WorkspaceInputKind.Accounts ? $"Line {index + 1}: enter email:password, with a valid email and a non-empty password." : $"Line {index + 1}: enter hostname-or-IP:port:username:password (use [IPv6]:port:username:password for IPv6).");
-            entries.Add(trimmed);
+            entries.Add(line);
             // Fails as the 10,001st entry is added.
             if (entries.Count > 10_000) throw new LauncherException("A list can contain at most 10,000 entries.");
         }

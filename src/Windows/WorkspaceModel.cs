@@ -196,16 +196,16 @@ internal sealed class WorkspaceModel : INotifyPropertyChanged
         {
             string? sessionStatus = null;
             string? proxyStatus = null;
-            // Holds every operation for the account, not only proxy ones, in the snapshot's order.
-            var proxyOperations = snapshot.AccountControl.Operations.Where(item => item.AccountId == account.AccountId).ToArray();
+            // Every operation of the account, in the snapshot's order.
+            var accountOperations = snapshot.AccountControl.Operations.Where(item => item.AccountId == account.AccountId).ToArray();
             // The last operation that is not a proxy check: a sign-in, a session check or a
             // reassign_proxy. A later one of these hides an earlier check_session result.
-            AccountOperation? sessionOperation = proxyOperations.LastOrDefault(item => item.Action != "check_proxy");
+            AccountOperation? sessionOperation = accountOperations.LastOrDefault(item => item.Action != "check_proxy");
             if (sessionOperation?.Action == "check_session")
                 sessionStatus = sessionOperation.State switch { "queued" => "queued", "running" => "checking", _ when sessionOperation.Outcome == "active" => "active", _ when sessionOperation.Outcome == "expired" => "expired", _ => "check-failed" };
             // A later reassign_proxy leaves proxyStatus null, so the account falls back to its
             // stored ProxyStatus.
-            AccountOperation? proxyOperation = proxyOperations.LastOrDefault(item => item.Action is "check_proxy" or "reassign_proxy");
+            AccountOperation? proxyOperation = accountOperations.LastOrDefault(item => item.Action is "check_proxy" or "reassign_proxy");
             if (proxyOperation?.Action == "check_proxy")
                 proxyStatus = proxyOperation.State switch { "queued" => "queued", "running" => "checking", _ when proxyOperation.Outcome == "working" => "working", _ when proxyOperation.Outcome == "blocked" => "blocked", _ => "unavailable" };
             // A pending local notice overrides the engine-derived status on the side its Action
