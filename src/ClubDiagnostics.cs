@@ -255,8 +255,8 @@ namespace Obsidian
             var root = new JObject();
             // Only these fields are copied, and a record without a username or installation_id
             // produces no request.
-            foreach (var key2 in new[] { "schema", "installation_id", "connection_id", "username", "server", "connected_at", "environment" })
-                if (session[key2] != null) root[key2] = session[key2].DeepClone();
+            foreach (var name in new[] { "schema", "installation_id", "connection_id", "username", "server", "connected_at", "environment" })
+                if (session[name] != null) root[name] = session[name].DeepClone();
             if (string.IsNullOrEmpty((string)root["username"]) || root["installation_id"] == null) return;
             root["kind"] = "network_capture"; root["trigger"] = "launcher_game_exit";
             root["occurred_at"] = endedUtc.ToString("o"); root["context_occurred_at"] = (string)session["occurred_at"];

@@ -54,9 +54,9 @@ namespace Obsidian
             RefreshSidebar();
 
             // Set the icon image in the title bar
-            string iconPath2 = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Obsidian.png");
-            if (File.Exists(iconPath2))
-                AppLogoImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(iconPath2));
+            string iconPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Obsidian.png");
+            if (File.Exists(iconPath))
+                AppLogoImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(iconPath));
 
             Loaded += MainWindow_Loaded;
         }
@@ -206,7 +206,7 @@ namespace Obsidian
                 };
 
                 // Text
-                var text2 = new System.Windows.Controls.TextBlock
+                var label = new System.Windows.Controls.TextBlock
                 {
                     Text = text,
                     FontSize = 14,
@@ -222,7 +222,7 @@ namespace Obsidian
                 };
 
                 panel.Children.Add(icon);
-                panel.Children.Add(text2);
+                panel.Children.Add(label);
 
                 var border = new System.Windows.Controls.Border
                 {
@@ -909,7 +909,7 @@ namespace Obsidian
             if (_storage.ShowCreationDate)
             {
                 // Creation date
-                var creationDateText2 = new TextBlock
+                var creationDateText = new TextBlock
                 {
                     Text = $"{note.CreatedAt:dd MMM yyyy, hh:mm tt}",
                     Foreground = System.Windows.Media.Brushes.Gray,
@@ -918,8 +918,8 @@ namespace Obsidian
                     Margin = new Thickness(0, 10, 0, 0),
                     HorizontalAlignment = System.Windows.HorizontalAlignment.Right
                 };
-                Grid.SetColumn(creationDateText2, 1);
-                noteBoxBottomGrid.Children.Add(creationDateText2);
+                Grid.SetColumn(creationDateText, 1);
+                noteBoxBottomGrid.Children.Add(creationDateText);
             }
             panel.Children.Add(noteBoxBottomGrid);
             ContentArea.Children.Add(panel);
@@ -1146,7 +1146,7 @@ namespace Obsidian
                 Orientation = System.Windows.Controls.Orientation.Vertical 
             };
 
-            var LogoImage = new System.Windows.Controls.Image
+            var logoImage = new System.Windows.Controls.Image
             {
                 Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Obsidian.png"), UriKind.RelativeOrAbsolute)),
                 Stretch = System.Windows.Media.Stretch.Uniform,
@@ -1169,7 +1169,7 @@ namespace Obsidian
             };
 
             // Add to the window
-            panel.Children.Add(LogoImage);
+            panel.Children.Add(logoImage);
             panel.Children.Add(textBlock);
             grid.Children.Add(panel);
             ContentArea.Children.Add(grid);
