@@ -11,7 +11,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Management;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;

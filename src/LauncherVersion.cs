@@ -1,14 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.Reflection;
-using Newtonsoft.Json.Linq;
 
 namespace Obsidian
 {
     internal static class LauncherVersion
     {
         internal static readonly Version Current = Version.Parse(
-            System.Reflection.Assembly.GetExecutingAssembly().GetCustomAttribute<System.Reflection.AssemblyFileVersionAttribute>().Version);
+            Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyFileVersionAttribute>().Version);
         internal static string Display { get { return Current.Build == 0 && Current.Revision == 0 ? Current.ToString(2) : Current.ToString(4); } }
         internal static Version Read(string path)
         {

@@ -6,11 +6,9 @@ using System.Text.Json;
 using System.Windows;
 using System.Runtime.InteropServices;
 using System.Windows.Media;
-using Media = System.Windows.Media; // Alias for Media namespace
 using System.Windows.Interop;
 using System.Windows.Controls; // for CheckBox, StackPanel, etc.
 using System.Windows.Input; // for MouseEventArgs, Cursors, etc.
-using System.Runtime.CompilerServices;
 using System.Windows.Controls.Primitives; // for Thumb
 
 namespace Obsidian

@@ -1,9 +1,6 @@
 /*
  * Immutable state for one account filter button.
  */
-using System.Collections.Concurrent;
-using Microsoft.Win32.SafeHandles;
-
 namespace Obsidian.Windows;
 
 internal sealed record AccountFilterButton(

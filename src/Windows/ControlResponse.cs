@@ -2,10 +2,7 @@
  * Describes one controller reply as an immutable record that maps to and from JSON, where the
  * attributes bind snake_case names to the properties.
  */
-using System.Security.Cryptography;
-using System.Text.Json;
 using System.Text.Json.Serialization;
-using Microsoft.Win32.SafeHandles;
 
 namespace Obsidian.Windows;
 

@@ -1,8 +1,6 @@
 /*
  * Pairs a workspace input's text with its fingerprint in an immutable record.
  */
-using System.Runtime.CompilerServices;
-
 namespace Obsidian.Windows;
 
 internal sealed record WorkspaceInputDocument(string Text, string Fingerprint);
