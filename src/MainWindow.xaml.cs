@@ -1182,7 +1182,7 @@ namespace Obsidian
             // Get the available width for split
             double total = MainGrid.ActualWidth;
             double sidebar = SidebarColumn.Width.Value;
-            double splitter = 5;
+            double splitter = GridSplitter.Width;
 
             // Prevent content area from going below its MinWidth
             if (total - sidebar - splitter < ContentColumn.MinWidth)
